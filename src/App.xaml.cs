@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Windows;
+using System.Windows.Threading;
 using SafeSweep.Services;
 
 namespace SafeSweep;
@@ -11,8 +13,19 @@ public partial class App : System.Windows.Application
     /// </summary>
     internal static bool IsWpfSmokeMode { get; private set; }
 
+    /// <summary>
+    /// Two handlers are hooked: the dispatcher one covers exceptions on the UI thread, and the
+    /// AppDomain one logs failures from other threads, which cannot be marked handled and still end
+    /// the process.
+    /// </summary>
     protected override void OnStartup(System.Windows.StartupEventArgs e)
     {
+        DispatcherUnhandledException += OnDispatcherUnhandledException;
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
+        {
+            new AppLog().Error("Необработанная ошибка: " + args.ExceptionObject);
+        };
+
         // The update-apply request is checked first, so no other mode runs while files are being
         // replaced; its return value becomes the process exit code.
         if (InPlaceUpdateService.IsApplyUpdateRequest(e.Args))
@@ -160,5 +173,21 @@ public partial class App : System.Windows.Application
         // interactive session.
         RuntimeHardening.Apply();
         base.OnStartup(e);
+    }
+
+    private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+    {
+        new AppLog().Error("Ошибка интерфейса: " + e.Exception.Message);
+
+        MessageBox.Show(
+            LocalizationService.T("Неожиданная ошибка выполнения:") + Environment.NewLine + e.Exception.Message + Environment.NewLine + Environment.NewLine +
+            LocalizationService.T("Журнал сохранён в %APPDATA%\\SafeSweep.log."),
+            LocalizationService.T("SafeSweep — ошибка"),
+            MessageBoxButton.OK,
+            MessageBoxImage.Error);
+
+        // Marking the exception handled keeps the application running after the message box closes
+        // instead of letting WPF shut it down.
+        e.Handled = true;
     }
 }

@@ -419,7 +419,7 @@ public sealed partial class LicenseService
                     _configuration.RsaPublicKeyDerBase64, OfflineLease, out _)
                 : KeygenResponseVerifier.TryVerify(signed.Method, new Uri(signed.RequestUri), body, signed.Date,
                     signed.Digest, signed.Signature, _configuration.AccountId,
-                    _configuration.RsaPublicKeyDerBase64, TimeSpan.Zero,
+                    _configuration.RsaPublicKeyDerBase64, TimeSpan.Zero, null,
                     requireFreshDate: false, error: out _);
             if (!offlineVerified)
                 return LicenseStatus.Free("Подключитесь к интернету для обновления лицензии");

@@ -373,7 +373,7 @@ public sealed partial class UpdateService
             _configuration.RsaPublicKeyDerBase64,
             TimeSpan.Zero,
             null,
-            requireJsonApiAccept: false,
+            requireFreshDate: false,
             out error);
     }
 
@@ -443,7 +443,7 @@ public sealed partial class UpdateService
             string fileName = installerless ? updateFileName : ReadString(metadata, "installerFile");
             string sha256 = installerless ? updateSha256 : ReadString(metadata, "sha256").ToUpperInvariant();
             long sizeBytes = installerless ? updateSize : ReadInt64(metadata, "sizeBytes");
-            UpdatePackageKind packageKind = installerless ? UpdatePackageKind.InstallerlessPackage : UpdatePackageKind.Installer;
+            UpdatePackageKind packageKind = installerless ? UpdatePackageKind.InPlaceZip : UpdatePackageKind.LegacyInstaller;
             bool fileNameMatches = installerless
                 ? SafeUpdateFileNamePattern().IsMatch(fileName)
                 : SafeInstallerFileNamePattern().IsMatch(fileName);
