@@ -17,12 +17,18 @@ public sealed class PathSafetyPolicy
     private static readonly string[] ProtectedFolderNames =
         ["OneDrive", "Windows.old", "WinSxS", "DriverStore", "$Recycle.Bin", "System Volume Information"];
 
-    private readonly Dictionary<string, CleanupCategory> _categories;
+    /// <summary>
+    /// Each category's normalized roots with their file patterns, worked out once because every
+    /// scanned file is checked against them.
+    /// </summary>
+    private readonly Dictionary<string, (string? Root, string Pattern)[]> _locations;
     private readonly string[] _protectedRoots;
 
     public PathSafetyPolicy(IEnumerable<CleanupCategory> categories)
     {
-        _categories = categories.ToDictionary(category => category.Id, StringComparer.Ordinal);
+        _locations = categories.ToDictionary(category => category.Id,
+            category => category.Locations.Select(location => (Normalize(location.Path), location.SearchPattern)).ToArray(),
+            StringComparer.Ordinal);
         var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         _protectedRoots = new[]
             {
@@ -70,13 +76,13 @@ public sealed class PathSafetyPolicy
         if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
             path.Length <= root.Length + 1)
             return Refuse("path is not below its root", out reason);
-        if (!_categories.TryGetValue(candidate.CategoryId, out var category))
+        if (!_locations.TryGetValue(candidate.CategoryId, out var locations))
             return Refuse("unknown category", out reason);
 
         var fileName = Path.GetFileName(path);
-        if (!category.Locations.Any(location =>
-                string.Equals(Normalize(location.Path), root, StringComparison.OrdinalIgnoreCase) &&
-                FileSystemName.MatchesSimpleExpression(location.SearchPattern, fileName, ignoreCase: true)))
+        if (!locations.Any(location =>
+                string.Equals(location.Root, root, StringComparison.OrdinalIgnoreCase) &&
+                FileSystemName.MatchesSimpleExpression(location.Pattern, fileName, ignoreCase: true)))
             return Refuse("root or file name is not on the category's allowlist", out reason);
 
         if (IsProtected(path))
