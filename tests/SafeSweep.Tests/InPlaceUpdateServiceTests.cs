@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 using SafeSweep.Services;
 
@@ -8,9 +7,7 @@ namespace SafeSweep.Tests;
 
 public sealed class InPlaceUpdateServiceTests : IDisposable
 {
-    // Generating a 4096-bit key is slow, so the class shares one.
-    private static readonly RSA Key = RSA.Create(4096);
-    private static readonly string PublicKey = Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo());
+    private static readonly string PublicKey = ReleaseSigner.PublicKey;
     private static readonly Version CurrentVersion = new(1, 0, 0, 0);
     private readonly string _root = Directory.CreateTempSubdirectory("SafeSweep-InPlace-").FullName;
 
@@ -30,7 +27,7 @@ public sealed class InPlaceUpdateServiceTests : IDisposable
 
         // A build without a manifest key accepts an unsigned package.
         var unsigned = Path.Combine(_root, "staged-unsigned");
-        var unsignedPackage = BuildPackage(NewFiles(), Manifest("2.0.0", NewFiles()), null);
+        var unsignedPackage = BuildPackage(NewFiles(), ReleaseSigner.Manifest("2.0.0", NewFiles()), null);
         await InPlaceUpdateService.ExtractAndValidateAsync(unsignedPackage, unsigned, CurrentVersion, string.Empty,
             CancellationToken.None);
         Assert.True(File.Exists(Path.Combine(unsigned, "SafeSweep.exe")));
@@ -65,12 +62,12 @@ public sealed class InPlaceUpdateServiceTests : IDisposable
             case "wrong SHA-256": listed[1] = ("lib/core.dll", "other dll"); break;
             case "no executable": files.RemoveAt(0); listed.RemoveAt(0); break;
         }
-        var manifest = refusal == "unreadable manifest" ? "{\"version\": \"2.0.0\""u8.ToArray() : Manifest(version, listed);
+        var manifest = refusal == "unreadable manifest" ? "{\"version\": \"2.0.0\""u8.ToArray() : ReleaseSigner.Manifest(version, listed);
         var signature = refusal switch
         {
             "no signature" => null,
-            "bad signature" => Sign(Manifest("2.0.1", listed)),
-            _ => Sign(manifest)
+            "bad signature" => ReleaseSigner.Sign(ReleaseSigner.Manifest("2.0.1", listed)),
+            _ => ReleaseSigner.Sign(manifest)
         };
         var package = BuildPackage(files, refusal == "no manifest" ? null : manifest, signature);
 
@@ -138,17 +135,10 @@ public sealed class InPlaceUpdateServiceTests : IDisposable
 
     private static List<(string Path, string Content)> NewFiles() => [("SafeSweep.exe", "new exe"), ("lib/core.dll", "new dll")];
 
-    private static byte[] Manifest(string version, IEnumerable<(string Path, string Content)> files) =>
-        Encoding.UTF8.GetBytes($"{{\"version\": \"{version}\", \"files\": [" + string.Join(",", files.Select(file =>
-            $"{{\"path\": \"{file.Path}\", \"sha256\": \"{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(file.Content)))}\"}}")) + "]}");
-
-    private static byte[] Sign(byte[] manifest) =>
-        Encoding.UTF8.GetBytes(Convert.ToBase64String(Key.SignData(manifest, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
-
     private string SignedPackage()
     {
-        var manifest = Manifest("2.0.0", NewFiles());
-        return BuildPackage(NewFiles(), manifest, Sign(manifest));
+        var manifest = ReleaseSigner.Manifest("2.0.0", NewFiles());
+        return BuildPackage(NewFiles(), manifest, ReleaseSigner.Sign(manifest));
     }
 
     private string BuildPackage(List<(string Path, string Content)> files, byte[]? manifest, byte[]? signature)

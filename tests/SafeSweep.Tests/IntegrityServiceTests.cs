@@ -1,14 +1,11 @@
 using System.Security.Cryptography;
-using System.Text;
 using SafeSweep.Services;
 
 namespace SafeSweep.Tests;
 
 public sealed class IntegrityServiceTests : IDisposable
 {
-    // Generating a 4096-bit key is slow, so the class shares one.
-    private static readonly RSA Key = RSA.Create(4096);
-    private static readonly string PublicKey = Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo());
+    private static readonly string PublicKey = ReleaseSigner.PublicKey;
     private readonly string _folder = Directory.CreateTempSubdirectory("SafeSweep-Integrity-").FullName;
 
     public void Dispose() => Directory.Delete(_folder, true);
@@ -36,8 +33,7 @@ public sealed class IntegrityServiceTests : IDisposable
     {
         var manifest = WriteInstall(sign: situation != "no signature");
         if (situation == "bad signature")
-            File.WriteAllText(Path.Combine(_folder, "release-manifest.sig"),
-                Convert.ToBase64String(Key.SignData([.. manifest, 32], HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
+            File.WriteAllBytes(Path.Combine(_folder, "release-manifest.sig"), ReleaseSigner.Sign([.. manifest, 32]));
         using var shortKey = RSA.Create(2048);
         var key = situation switch
         {
@@ -95,12 +91,9 @@ public sealed class IntegrityServiceTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_folder, "lib"));
         var files = new (string Path, string Content)[] { ("SafeSweep.exe", "exe"), ("lib/core.dll", "dll") };
         foreach (var (path, content) in files) File.WriteAllText(Path.Combine(_folder, path), content);
-        var manifest = Encoding.UTF8.GetBytes("{\"version\": \"1.2.3\", \"files\": [" + string.Join(",", files.Select(file =>
-            $"{{\"path\": \"{file.Path}\", \"sha256\": \"{Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(file.Content)))}\"}}")) + "]}");
+        var manifest = ReleaseSigner.Manifest("1.2.3", files);
         File.WriteAllBytes(Path.Combine(_folder, "release-manifest.json"), manifest);
-        if (sign)
-            File.WriteAllText(Path.Combine(_folder, "release-manifest.sig"),
-                Convert.ToBase64String(Key.SignData(manifest, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
+        if (sign) File.WriteAllBytes(Path.Combine(_folder, "release-manifest.sig"), ReleaseSigner.Sign(manifest));
         return manifest;
     }
 }
