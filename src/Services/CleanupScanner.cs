@@ -111,11 +111,12 @@ public sealed class CleanupScanner
 
             try
             {
+                var visited = 0;
                 foreach (var filePath in files)
                 {
-                    // Cancellation is checked about every 256 accepted files (when the low 8 bits
-                    // of the count are zero) to keep the per-file cost small.
-                    if ((category.FileCount & 0xFF) == 0)
+                    // Cancellation is checked every 256 enumerated files, accepted or not (when the
+                    // low 8 bits of the count are zero), to keep the per-file cost small.
+                    if ((visited++ & 0xFF) == 0)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                     }

@@ -20,7 +20,8 @@ public sealed class InstalledAppsScanner
             var prefetch = ReadPrefetchIndex();
             var apps = new List<InstalledAppInfo>();
             // Both registry views of both hives are read because 32-bit installers register under
-            // a separate view; a failure in one view is logged and the others still run.
+            // a separate view; a failure in one view is logged and the others still run, while a
+            // cancel ends the scan.
             ReadRegistryHive(RegistryHive.LocalMachine, RegistryView.Registry64, prefetch, apps, cancellationToken);
             ReadRegistryHive(RegistryHive.LocalMachine, RegistryView.Registry32, prefetch, apps, cancellationToken);
             ReadRegistryHive(RegistryHive.CurrentUser, RegistryView.Registry64, prefetch, apps, cancellationToken);
@@ -101,7 +102,7 @@ public sealed class InstalledAppsScanner
                 }
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _log.Warning($"Не удалось прочитать часть реестра {hive}/{view}: {ex.Message}");
         }

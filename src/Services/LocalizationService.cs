@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Markup;
@@ -120,27 +121,33 @@ public static class LocalizationService
 
         if (node is Window window)
             window.Title = T(window.Title);
-        // A data-bound TextBlock is skipped because assigning Text would replace the binding and
-        // freeze the value.
-        if (node is TextBlock textBlock && !BindingOperations.IsDataBound(textBlock, TextBlock.TextProperty))
+        // A data-bound value is skipped here and below because assigning it would replace the
+        // binding and freeze the value. A TextBlock composed of inlines other than one plain run,
+        // such as a hyperlink or bold text, is skipped because assigning Text would replace them
+        // with a single run.
+        if (node is TextBlock textBlock && !BindingOperations.IsDataBound(textBlock, TextBlock.TextProperty)
+            && textBlock.Inlines.Count <= 1 && textBlock.Inlines.FirstInline is null or Run)
             textBlock.Text = T(textBlock.Text);
         // Only plain string content is translated. Non-string content, such as a nested panel, is
         // reached as a child node instead.
-        if (node is ContentControl { Content: string content } contentControl)
+        if (node is ContentControl { Content: string content } contentControl
+            && !BindingOperations.IsDataBound(contentControl, ContentControl.ContentProperty))
             contentControl.Content = T(content);
         // HeaderedContentControl derives from ContentControl, so both its Content and its Header
         // are handled for the same node.
-        if (node is HeaderedContentControl { Header: string header } headeredControl)
+        if (node is HeaderedContentControl { Header: string header } headeredControl
+            && !BindingOperations.IsDataBound(headeredControl, HeaderedContentControl.HeaderProperty))
             headeredControl.Header = T(header);
         // Only string tooltips are covered. A ToolTip object with its own content is not part of
         // either tree walked here.
-        if (node is FrameworkElement { ToolTip: string tooltip } toolTipElement)
+        if (node is FrameworkElement { ToolTip: string tooltip } toolTipElement
+            && !BindingOperations.IsDataBound(toolTipElement, FrameworkElement.ToolTipProperty))
             toolTipElement.ToolTip = T(tooltip);
         // DataGrid columns are not elements in the logical or visual tree, so their headers would
         // never be reached by the recursion and must be handled explicitly.
         if (node is DataGrid grid)
             foreach (var column in grid.Columns)
-                if (column.Header is string columnHeader)
+                if (column.Header is string columnHeader && !BindingOperations.IsDataBound(column, DataGridColumn.HeaderProperty))
                     column.Header = T(columnHeader);
 
         // OfType skips logical children that are plain objects, such as string content, which were
