@@ -269,8 +269,7 @@ public sealed partial class UpdateService
             1024 * 80,
             useAsync: true))
         {
-            byte[] hash = await SHA256.HashDataAsync(hashInput, cancellationToken).ConfigureAwait(false);
-            actualHash = Convert.ToHexString(hash);
+            actualHash = Convert.ToHexString(await SHA256.HashDataAsync(hashInput, cancellationToken).ConfigureAwait(false));
         }
 
         // FromHexString throws FormatException on a non-hex or odd-length expected value, and
@@ -486,12 +485,12 @@ public sealed partial class UpdateService
         string accountId = Guid.NewGuid().ToString();
         string productId = Guid.NewGuid().ToString();
         string releaseId = Guid.NewGuid().ToString();
-        string licenseKey = Guid.NewGuid().ToString();
+        string policyId = Guid.NewGuid().ToString();
         using RSA rsa = RSA.Create(2048);
         LicenseService.KeygenConfiguration configuration = new(
             accountId,
             productId,
-            licenseKey,
+            policyId,
             Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo()),
             "test",
             "test",
