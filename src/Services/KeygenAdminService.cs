@@ -472,7 +472,6 @@ public sealed class KeygenAdminService
         // Requests carrying a management token never follow redirects.
         var handler = new HttpClientHandler { AllowAutoRedirect = false };
         // 30 s bounds each request; cancellation can end it sooner.
-        var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
-        return client;
+        return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
     }
 }
