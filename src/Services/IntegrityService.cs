@@ -127,7 +127,7 @@ internal sealed record ReleaseManifest(Version Version, IReadOnlyList<(string Pa
                     return null;
                 files.Add((path, sha256.ToUpperInvariant()));
             }
-            return new ReleaseManifest(Normalize(version), files);
+            return new ReleaseManifest(UpdateService.NormalizeVersion(version), files);
         }
         catch (JsonException) { return null; }
     }
@@ -178,12 +178,6 @@ internal sealed record ReleaseManifest(Version Version, IReadOnlyList<(string Pa
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 80, useAsync: true);
         return Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken));
     }
-
-    /// <summary>
-    /// Missing parts count as 0, so "1.2.3" compares equal to the assembly version 1.2.3.0.
-    /// </summary>
-    internal static Version Normalize(Version version) =>
-        new(version.Major, version.Minor, Math.Max(0, version.Build), Math.Max(0, version.Revision));
 
     internal static string PublicKeyFromAssembly() =>
         typeof(IntegrityService).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()

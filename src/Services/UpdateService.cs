@@ -591,7 +591,10 @@ public sealed partial class UpdateService
         return true;
     }
 
-    private static Version NormalizeVersion(Version version) => new(
+    /// <summary>
+    /// Missing parts count as 0, so "1.2.3" compares equal to the assembly version 1.2.3.0.
+    /// </summary>
+    internal static Version NormalizeVersion(Version version) => new(
         version.Major,
         Math.Max(0, version.Minor),
         Math.Max(0, version.Build),
