@@ -30,7 +30,7 @@ public static class LocalizationService
     /// </summary>
     public static void SetLanguage(string languageCode)
     {
-        CurrentLanguage = languageCode is "ru" or "uk" or "pl" ? languageCode : "en";
+        CurrentLanguage = NormalizeLanguage(languageCode);
         var cultureName = CurrentLanguage switch
         {
             "ru" => "ru-RU",
@@ -46,6 +46,9 @@ public static class LocalizationService
         System.Globalization.CultureInfo.DefaultThreadCurrentCulture = CurrentCulture;
         System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = CurrentCulture;
     }
+
+    public static string NormalizeLanguage(string? languageCode) =>
+        languageCode is "ru" or "uk" or "pl" ? languageCode : "en";
 
     /// <summary>
     /// Text with no catalog entry is returned as is, so untranslated UI text stays visible rather
